@@ -13,7 +13,7 @@ using UnityLauncher;
 
 namespace UnityLauncher
 {
-    class Program : Form
+    public class Program : Form
     {
         const int ApplicationVersion = 12;
 
@@ -60,6 +60,8 @@ namespace UnityLauncher
         int isModifyingHistory = 0;
         bool closeAppOnProjectLaunch = false;
         List<FileSystemWatcher> projectWatchers = new List<FileSystemWatcher>();
+        internal string gitpath = "git";
+        internal string gitssh = null;
 
         /// <summary>
         /// Returns the number before the first '.', for example 2017 for "2017.1.0f3". A version
