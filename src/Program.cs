@@ -275,6 +275,11 @@ namespace UnityLauncher
 
                 Text = "Unity Launcher v0." + ApplicationVersion;
 
+                projectCollection = new Panel();
+                projectCollection.Dock = DockStyle.Fill;
+                projectCollection.AutoScroll = true;
+                Controls.Add(projectCollection);
+
                 // A path passed on the command line is launched before the project list is built.
                 // Arguments are rejoined with spaces so an unquoted path containing spaces still
                 // works.
@@ -287,11 +292,6 @@ namespace UnityLauncher
                     }
                 }
 
-
-                projectCollection = new Panel();
-                projectCollection.Dock = DockStyle.Fill;
-                projectCollection.AutoScroll = true;
-                Controls.Add(projectCollection);
 
                 ReloadProjects(projectCollection);
 
