@@ -1363,10 +1363,10 @@ namespace UnityLauncher
                     // info is reached.
                     fileStream.Seek(0x14, SeekOrigin.Begin);     // Seek to flags
                     uint flags = fileReader.ReadUInt32();        // Read flags
+                    fileStream.Seek(0x4c, SeekOrigin.Begin); // Seek to the end of the header
                     if ((flags & 1) == 1)
                     {                      // Bit 1 set means we have to
                                            // skip the shell item ID list               
-                        fileStream.Seek(0x4c, SeekOrigin.Begin); // Seek to the end of the header
                         uint offset = fileReader.ReadUInt16();   // Read the length of the Shell item ID list
                         fileStream.Seek(offset, SeekOrigin.Current); // Seek past it (to the file locator info)
                     }
