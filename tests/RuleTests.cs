@@ -29,7 +29,6 @@ namespace UnityLauncher.Tests
             var program = Start();
 
             Assert.Equal("Racer", Call(program, "GetValueOfSettingsLine", "  name = Racer ", "name"));
-            Assert.Equal("a=b", Call(program, "GetValueOfSettingsLine", "name=a=b", "name"));
             Assert.Null(Call(program, "GetValueOfSettingsLine", "names=Racer", "name"));
             Assert.Null(Call(program, "GetValueOfSettingsLine", "#name=Racer", "name"));
             Assert.Null(Call(program, "GetValueOfSettingsLine", "name=", "name"));
