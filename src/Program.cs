@@ -320,15 +320,14 @@ namespace UnityLauncher
             projectWatchers.Clear();
             var history = GetProjectHistory();
 
-            projectIndex = 0;
-            projectCollection.Controls.Clear();
-            // This method is also reached from the history watcher thread, so adding controls must
-            // be marshalled to the UI thread. The Clear above runs before that marshalling
-            // happens.
+            // This method is also reached from the history watcher thread, so clearing and adding
+            // controls must be marshalled to the UI thread.
             if (projectCollection.InvokeRequired)
             {
                 projectCollection.Invoke((MethodInvoker)delegate
                 {
+                    projectIndex = 0;
+                    projectCollection.Controls.Clear();
                     for (int i = 0; i < history.Count; i++)
                     {
                         var projectPath = history[i];
@@ -338,6 +337,8 @@ namespace UnityLauncher
             }
             else
             {
+                projectIndex = 0;
+                projectCollection.Controls.Clear();
                 for (int i = 0; i < history.Count; i++)
                 {
                     var projectPath = history[i];
@@ -522,11 +523,17 @@ namespace UnityLauncher
 
         /// <summary>
         /// The settings or icon file may still be locked by the writer when a watcher fires. On
-        /// failure, one retry runs 100 ms later on a timer thread, so any UI update there must be
-        /// invoked. The default icon is the final fallback.
+        /// failure, one retry runs 100 ms later. A watcher calls this on its own thread and the
+        /// retry runs on a timer thread, so both are marshalled to the UI thread. The default icon
+        /// is the final fallback.
         /// </summary>
         private void UpdateProjectIcon(string projectPath, PictureBox pic)
         {
+            if (pic.InvokeRequired)
+            {
+                pic.Invoke((MethodInvoker)delegate { UpdateProjectIcon(projectPath, pic); });
+                return;
+            }
             try
             {
                 UpdateProjectIconForReal(projectPath, pic);
@@ -535,6 +542,7 @@ namespace UnityLauncher
             {
                 var timer = new System.Timers.Timer(100);
                 timer.AutoReset = false;
+                timer.SynchronizingObject = pic;
                 timer.Elapsed += delegate
                 {
                     try
@@ -680,11 +688,16 @@ namespace UnityLauncher
         }
 
         /// <summary>
-        /// The retry runs on a timer thread. A second failure puts the error message in place of
-        /// the branch name.
+        /// The watchers call this on their own threads, so it is marshalled to the UI thread, and
+        /// so is the retry. A second failure puts the error message in place of the branch name.
         /// </summary>
         private void UpdateProjectNameAndGit(Button projectButton, string projectPath)
         {
+            if (projectButton.InvokeRequired)
+            {
+                projectButton.Invoke((MethodInvoker)delegate { UpdateProjectNameAndGit(projectButton, projectPath); });
+                return;
+            }
             try
             {
                
@@ -695,6 +708,7 @@ namespace UnityLauncher
             {
                 var timer = new System.Timers.Timer(100);
                 timer.AutoReset = false;
+                timer.SynchronizingObject = projectButton;
                 timer.Elapsed += (object a, System.Timers.ElapsedEventArgs b) =>
                 {
                     try

@@ -153,17 +153,26 @@ namespace UnityLauncher.Tests
             Directory.CreateDirectory(Path.Combine(project, ".git"));
             File.WriteAllText(Path.Combine(project, ".git/HEAD"), "ref: refs/heads/main");
             File.WriteAllText(Path.Combine(project, "unitylauncher.txt"), "name=Named");
+            new Bitmap(3, 2).Save(Path.Combine(project, "icon.png"));
             File.WriteAllLines(HistoryPath, new[] { project });
             var program = Start();
+            // Shown, and with cross-thread checks on, a watcher that touches the window off its thread throws.
+            program.Show();
+            Control.CheckForIllegalCrossThreadCalls = true;
 
             File.WriteAllLines(HistoryPath, new[] { project, Project("Other") });
             Assert.True(WaitFor(() => Rows(program).Count(row => row.Text == "...") == 2));
 
-            File.WriteAllText(Path.Combine(project, "unitylauncher.txt"), "name=Renamed");
-            Assert.True(WaitFor(() => Rows(program).Any(row => row.Text == "Renamed\nmain")));
+            var named = Row(program, "Named");
+            var shown = 0; // TextChanged follows only a name that reached the window
+            named.TextChanged += (sender, e) => shown++;
+            File.WriteAllText(Path.Combine(project, "unitylauncher.txt"), "name=Renamed\nicon=icon.png");
+            Assert.True(WaitFor(() => shown > 0));
+            Assert.Equal("Renamed\nmain", named.Text);
 
             File.WriteAllText(Path.Combine(project, ".git/HEAD"), "ref: refs/heads/release");
-            Assert.True(WaitFor(() => Rows(program).Any(row => row.Text == "Renamed\nrelease")));
+            Assert.True(WaitFor(() => named.Text == "Renamed\nrelease"));
+            Assert.Equal(new Size(3, 2), Rows(program).OfType<PictureBox>().First().Image.Size);
 
             Get<Panel>(program, "projectCollection").Controls.Clear();
             Menu(program, "File", "Reload Projects").PerformClick();

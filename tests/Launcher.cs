@@ -64,6 +64,7 @@ namespace UnityLauncher.Tests
             {
                 Registry.CurrentUser.DeleteSubKeyTree(UninstallKey + version);
             }
+            Control.CheckForIllegalCrossThreadCalls = false;
             Environment.CurrentDirectory = startDirectory;
             Directory.Delete(Temp, true);
         }
