@@ -49,7 +49,7 @@ namespace UnityLauncher
 			switch (action)
 			{
 			case Action.Pull:
-				StartProcess(program.gitpath, projectPath, "pull HEAD");
+				StartProcess(program.gitpath, projectPath, "pull");
 				break;
 			
 			case Action.Status:
@@ -87,7 +87,6 @@ namespace UnityLauncher
 			timer = new System.Windows.Forms.Timer();
 			timer.Interval = 250;
 			timer.Tick += new EventHandler(Timer_Tick);
-			timer.Start();
 			processStart = DateTime.Now;
 
 			process = new Process {
@@ -113,6 +112,8 @@ namespace UnityLauncher
 
 			WriteLine(process.StartInfo.Arguments + " GIT_SSH " + process.StartInfo.EnvironmentVariables["GIT_SSH"]);
 			process.Start();
+			// The timer asks the process whether it has exited, so it starts only once the process has.
+			timer.Start();
 			// Asynchronous reads must begin after Start; reading both streams keeps either pipe
 			// from filling and stalling the child.
 			process.BeginOutputReadLine();
