@@ -112,7 +112,7 @@ namespace UnityLauncher
 
 			WriteLine(process.StartInfo.Arguments + " GIT_SSH " + process.StartInfo.EnvironmentVariables["GIT_SSH"]);
 			process.Start();
-			// The timer asks the process whether it has exited, so it starts only once the process has.
+			// The timer asks the process whether it has exited, so it starts only after the process does.
 			timer.Start();
 			// Asynchronous reads must begin after Start; reading both streams keeps either pipe
 			// from filling and stalling the child.
