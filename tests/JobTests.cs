@@ -172,6 +172,7 @@ namespace UnityLauncher.Tests
 
             File.WriteAllText(Path.Combine(project, ".git/HEAD"), "ref: refs/heads/release");
             Assert.True(WaitFor(() => named.Text == "Renamed\nrelease"));
+            // Read only now, well past the 100 ms retry that a failed icon update falls back from.
             Assert.Equal(new Size(3, 2), Rows(program).OfType<PictureBox>().First().Image.Size);
 
             Get<Panel>(program, "projectCollection").Controls.Clear();
