@@ -497,12 +497,12 @@ namespace UnityLauncher
             projectButton.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             projectButton.Width = 330;
             projectButton.AutoEllipsis = true;
-            Point contectMenuPos = projectButton.Location;
-            contectMenuPos.Y += projectHeight;
-            contectMenuPos.X += 25;
+            Point contextMenuPos = projectButton.Location;
+            contextMenuPos.Y += projectHeight;
+            contextMenuPos.X += 25;
             projectButton.Click += (x, x2) =>
             {
-                OpenWindowsContextMenu(projectPath, contectMenuPos);
+                OpenWindowsContextMenu(projectPath, contextMenuPos);
             };
 
             projectButton.Text = GetProjectName(projectPath) + "\n" + GetGitBranch(projectPath);
@@ -1326,10 +1326,10 @@ namespace UnityLauncher
                                                             if (info.ProductName != null)
                                                             {
                                                                 useful = info.ProductName.Replace("Unity", "").Replace(" ", "").Replace("Install", "").Trim();
-                                                                var paranthesisIndex = useful.IndexOf('(');
-                                                                if (paranthesisIndex != -1)
+                                                                var parenthesisIndex = useful.IndexOf('(');
+                                                                if (parenthesisIndex != -1)
                                                                 {
-                                                                    useful = useful.Substring(0, paranthesisIndex);
+                                                                    useful = useful.Substring(0, parenthesisIndex);
                                                                 }
                                                             }
                                                         }
