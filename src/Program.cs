@@ -1297,7 +1297,7 @@ namespace UnityLauncher
                         {
                             foreach (var program in dirInfo.EnumerateDirectories("unity*", SearchOption.AllDirectories))
                             {
-                                var useful = "";
+                                var unityVersion = "";
                                 var unityExe = "";
                                 foreach (var file in program.EnumerateFiles())
                                 {
@@ -1317,19 +1317,19 @@ namespace UnityLauncher
                                                 // from the shortcut. Words and spaces are stripped,
                                                 // and anything from "(" on is dropped.
                                                 var unityDir = Path.GetDirectoryName(unityExe);
-                                                var path2 = Path.Combine(unityDir, "Uninstall.exe");
-                                                    if (File.Exists(path2))
+                                                var uninstallExe = Path.Combine(unityDir, "Uninstall.exe");
+                                                    if (File.Exists(uninstallExe))
                                                     {
-                                                        var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(path2);
+                                                        var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(uninstallExe);
                                                         if (info != null)
                                                         {
                                                             if (info.ProductName != null)
                                                             {
-                                                                useful = info.ProductName.Replace("Unity", "").Replace(" ", "").Replace("Install", "").Trim();
-                                                                var parenthesisIndex = useful.IndexOf('(');
+                                                                unityVersion = info.ProductName.Replace("Unity", "").Replace(" ", "").Replace("Install", "").Trim();
+                                                                var parenthesisIndex = unityVersion.IndexOf('(');
                                                                 if (parenthesisIndex != -1)
                                                                 {
-                                                                    useful = useful.Substring(0, parenthesisIndex);
+                                                                    unityVersion = unityVersion.Substring(0, parenthesisIndex);
                                                                 }
                                                             }
                                                         }
@@ -1343,9 +1343,9 @@ namespace UnityLauncher
                                 // A start-menu folder is recorded only when both an exe and a
                                 // version string were found. If a folder holds several matching
                                 // shortcuts, the last one resolved wins.
-                                if (!string.IsNullOrEmpty(unityExe) && !string.IsNullOrEmpty(useful))
+                                if (!string.IsNullOrEmpty(unityExe) && !string.IsNullOrEmpty(unityVersion))
                                 {
-                                    foundPrograms[useful] = unityExe;
+                                    foundPrograms[unityVersion] = unityExe;
                                 }
                             }
                         }
