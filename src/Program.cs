@@ -1446,15 +1446,15 @@ namespace UnityLauncher
                 };
                 foreach (var rootKey in rootKeys)
                 {
-                    foreach (var programName in registryNames)
+                    foreach (var registryName in registryNames)
                     {
-                        using (var uninstallRegistry = rootKey.OpenSubKey(programName))
+                        using (var uninstallRegistry = rootKey.OpenSubKey(registryName))
                         {
                             if (uninstallRegistry == null)
                             { continue; }
-                            foreach (var unityVersion in uninstallRegistry.GetSubKeyNames())
+                            foreach (var programKeyName in uninstallRegistry.GetSubKeyNames())
                             {
-                                using (var programRegistry = uninstallRegistry.OpenSubKey(unityVersion))
+                                using (var programRegistry = uninstallRegistry.OpenSubKey(programKeyName))
                                 {
                                     try
                                     {
