@@ -555,18 +555,18 @@ namespace UnityLauncher
                         {
                             pic.Invoke((MethodInvoker)delegate
                             {
-                                using (var manifestStream = new Bitmap(Assembly.GetEntryAssembly().GetManifestResourceStream("UnityLauncher.ProjectSettings.png")))
+                                using (var defaultIcon = new Bitmap(Assembly.GetEntryAssembly().GetManifestResourceStream("UnityLauncher.ProjectSettings.png")))
                                 {
-                                    var copy = new Bitmap(manifestStream);
+                                    var copy = new Bitmap(defaultIcon);
                                     pic.Image = copy;
                                 }
                             });
                         }
                         else
                         {
-                            using (var manifestStream = new Bitmap(Assembly.GetEntryAssembly().GetManifestResourceStream("UnityLauncher.ProjectSettings.png")))
+                            using (var defaultIcon = new Bitmap(Assembly.GetEntryAssembly().GetManifestResourceStream("UnityLauncher.ProjectSettings.png")))
                             {
-                                var copy = new Bitmap(manifestStream);
+                                var copy = new Bitmap(defaultIcon);
                                 pic.Image = copy;
                             }
                         }
@@ -595,9 +595,9 @@ namespace UnityLauncher
                         {
                             // The image is copied and the loaded bitmap disposed, so the icon file
                             // is not left locked and can be edited again.
-                            using (var fs = new Bitmap(resolvedIconPath))
+                            using (var loadedIcon = new Bitmap(resolvedIconPath))
                             {
-                                var copy = new Bitmap(fs);
+                                var copy = new Bitmap(loadedIcon);
                                 pic.Image = copy;
                             }
 
@@ -608,9 +608,9 @@ namespace UnityLauncher
             }
             if (!foundIcon)
             {
-                using (var manifestStream = new Bitmap(Assembly.GetEntryAssembly().GetManifestResourceStream("UnityLauncher.ProjectSettings.png")))
+                using (var defaultIcon = new Bitmap(Assembly.GetEntryAssembly().GetManifestResourceStream("UnityLauncher.ProjectSettings.png")))
                 {
-                    var copy = new Bitmap(manifestStream);
+                    var copy = new Bitmap(defaultIcon);
                     pic.Image = copy;
                 }
             }
